@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Generic;
+
+namespace BlitzSharp.Decompiler;
+
+/// <summary>Expression node. When a binary or unary expression is the operand
+/// of another operator, Child wraps it in parentheses.</summary>
+internal abstract class Expr
+{
+    public abstract void Emit(BasOut o);
+    /// <summary>True for atoms (literals, variables, array refs, function calls).</summary>
+    public abstract bool IsAtom { get; }
+    /// <summary>
+    /// Writes e as an operand of another operator, wrapping binary and unary nodes in parentheses.
+    /// </summary>
+    public static void Child(BasOut o, Expr e)
+    {
+        // Every non-atom operand is parenthesised regardless of precedence, so (A+B)*C and A+(B*C)
+        // both come out unambiguous without a precedence table.
+        bool paren = e is BinExpr || e is UnaryExpr;
+        if (paren) o.Text("(");
+        e.Emit(o);
+        if (paren) o.Text(")");
+    }
+}
+
+/// <summary>Array element or function call with all arguments visible.</summary>
+internal sealed class ArrExpr : Expr
+{
+    public override bool IsAtom => true;
+    public string Name = default!;
+    public List<Expr> Indices = default!;
+    public override void Emit(BasOut o)
+    {
+        o.Text(Name); o.Text("(");
+        for (int k = 0; k < Indices.Count; k++) { if (k > 0) o.Text(","); Indices[k].Emit(o); }
+        o.Text(")");
+    }
+}
+
+/// <summary>Built-in function call: the function token and name, then its
+/// comma-separated arguments in parentheses.</summary>
+internal sealed class FuncExpr : Expr
+{
+    public override bool IsAtom => true;
+    public byte V2Token;
+    public string Name = default!;
+    public List<Expr> Args = default!;
+    public override void Emit(BasOut o)
+    {
+        // Writes the function's own token and name, then the arguments separated by commas with no
+        // spaces.
+        o.Token(V2Token, Name); o.Text("(");
+        for (int k = 0; k < Args.Count; k++) { if (k > 0) o.Text(","); Args[k].Emit(o); }
+        o.Text(")");
+    }
+}
+
+/// <summary>FN x(expr)</summary>
+internal sealed class CallExpr : Expr
+{
+    public override bool IsAtom => true;
+    public string Letters = default!;
+    public Expr Arg = default!;
+    /// <summary>
+    /// Token 165 is FN; the letters and argument follow as plain text.
+    /// </summary>
+    public override void Emit(BasOut o) { o.Token(165, "FN"); o.Text(Letters); o.Text("("); Arg.Emit(o); o.Text(")"); }
+}
+
+internal sealed class BinExpr : Expr
+{
+    public override bool IsAtom => false;
+    public byte Op;
+    public Expr L = default!;
+    public Expr R = default!;
+    public override void Emit(BasOut o) { Child(o, L); Tok.BinOp(o, Op); Child(o, R); }
+}
+
+internal sealed class UnaryExpr : Expr
+{
+    public override bool IsAtom => false;
+    public byte Op;
+    public Expr X = default!;
+    public override void Emit(BasOut o)
+    {
+        // Op 0x0F is NOT and gets a trailing space so the operand does not run into the keyword;
+        // any other op is treated as unary minus.
+        if (Op == 0x0F) { o.Token(168, "NOT"); o.Text(" "); }
+        else o.Token(171, "-");
+        Child(o, X);
+    }
+}
