@@ -1217,7 +1217,7 @@ public sealed partial class Blitz
 		};
 	}
 
-	private static byte[] LoadEmbeddedRtlib()
+	internal static byte[] LoadEmbeddedRtlib()
 	{
 		Assembly asm = typeof(Blitz).Assembly;
 		foreach (string name in asm.GetManifestResourceNames())
@@ -2224,7 +2224,7 @@ public sealed partial class Blitz
 	/// Converts an IEEE double into a 5-byte form: a biased exponent byte, then 4 mantissa bytes
 	/// with the sign in the top bit of the first one. A zero exponent field gives exponent byte 0.
 	/// </summary>
-	private void MakeCBMFloat(double d, byte[] pCBM)
+	internal void MakeCBMFloat(double d, byte[] pCBM)
 	{
 		byte[] dp = BitConverter.GetBytes(d);
 

@@ -91,3 +91,36 @@ internal sealed class UnaryExpr : Expr
         Child(o, X);
     }
 }
+
+/// <summary>Numeric constant, written as its text.</summary>
+internal sealed class NumExpr : Expr
+{
+    public override bool IsAtom => true;
+    public string Text = default!;
+    public override void Emit(BasOut o) => o.Text(Text);
+}
+
+/// <summary>String constant: its bytes go to the PRG as they are, in quotes.</summary>
+internal sealed class StrExpr : Expr
+{
+    public override bool IsAtom => true;
+    public byte[] Bytes = default!;
+    public override void Emit(BasOut o) => o.Raw(Bytes, Petscii.DataItem(Bytes), 2);
+}
+
+internal sealed class VarExpr : Expr
+{
+    public override bool IsAtom => true;
+    public string Name = default!;
+    public override void Emit(BasOut o) => o.Text(Name);
+}
+
+/// <summary>PI, TI, ST or TI$. Token 0 means the name is plain text, as for TI, ST and TI$;
+/// PI is token 0xFF.</summary>
+internal sealed class AtomTokenExpr : Expr
+{
+    public override bool IsAtom => true;
+    public byte Token;
+    public string Text = default!;
+    public override void Emit(BasOut o) { if (Token != 0) o.Token(Token, Text); else o.Text(Text); }
+}

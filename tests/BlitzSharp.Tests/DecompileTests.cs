@@ -1,0 +1,53 @@
+using BlitzSharp.Decompiler;
+using Xunit;
+
+namespace BlitzSharp.Tests;
+
+public class DecompileTests
+{
+    [Fact]
+    public void DecompileJobGivesBasicThatCompilesToTheSameImage()
+    {
+        string src = Basic.Temp("dec.prg"), dst = Basic.Temp("dec.out.prg");
+        byte[] image = Basic.Compile("10 N%=3:A$=\"HI\"\n20 FOR I=1 TO N%:PRINT A$;I:NEXT\n30 IF N%>2 THEN 10");
+        File.WriteAllBytes(src, image);
+
+        var (code, output, _) = Basic.Start("/D", src, dst);
+
+        Assert.Equal(0, code);
+        Assert.Equal("10 N%=3:A$=\"HI\":FOR I=1 TO N%:PRINT A$;I:NEXT:IF N%>2 THEN 10\n", output);
+        Assert.Equal(image, new Blitz(File.ReadAllBytes(dst), false).Run().Program);
+    }
+
+    [Theory]
+    [InlineData("10 A=1\n20 FOR I=A TO 9 STEP 2:NEXT I", "10 A=1:FOR I=A TO 9 STEP 2:NEXT I")]
+    [InlineData("10 IF A THEN PRINT \"T\":B=1\n20 C=2", "10 IF A THEN PRINT \"T\":B=1\n20 C=2")]
+    [InlineData("10 IF NOT A=1 AND B<>2 OR C>=3 THEN 10", "10 IF ((NOT (A=1)) AND (B<>2)) OR (C>=3) THEN 10")]
+    [InlineData("10 ON A GOSUB 30,40\n20 END\n30 RETURN\n40 RETURN", "10 ON A GOSUB 20,30:END\n20 RETURN\n30 RETURN")]
+    [InlineData("10 DEF FNA(X)=X*2+1:Y=FNA(3)", "10 DEF FNA(X)=(X*2)+1:Y=FNA(3)")]
+    [InlineData("10 OPEN 1,8,2,\"F\":PRINT#1,\"A\";B:INPUT#1,C$:GET#1,D$:CLOSE 1",
+        "10 OPEN 1,8,2,\"F\":PRINT# 1,\"A\";B:INPUT# 1,C$:GET #1,D$:CLOSE 1")]
+    [InlineData("10 READ A$,B\n20 DATA HI,42\n30 PRINT A$", "10 READ A$:READ B:PRINT A$\n20 DATA HI,42")]
+    [InlineData("10 A=1.1:B=40000:C=.0015", "10 A=1.1:B=4E4:C=.0015")]
+    public void EachStatementKindIsLiftedAndCompilesBackToTheSameBytes(string source, string text)
+    {
+        byte[] image = Basic.Compile(source);
+        DecompiledProgram d = BlitzDecompiler.Decompile(image);
+        Assert.Equal(text + "\n", d.Text);
+        Assert.Equal(image, new Blitz(d.Prg, false).Run().Program);
+    }
+
+    [Fact]
+    public void AFileThatIsNotACompiledImageIsRejected()
+    {
+        byte[] image = Basic.Compile("10 A=5");
+        Assert.Throws<BlitzDecompileException>(() => BlitzDecompiler.Decompile(Basic.Prg("10 A=5")));
+        Assert.Throws<BlitzDecompileException>(() => BlitzDecompiler.Decompile(image[..(image.Length - 8)]));
+
+        string src = Basic.Temp("plain.prg");
+        File.WriteAllBytes(src, Basic.Prg("10 A=5"));
+        var (code, _, error) = Basic.Start("/D", src, Basic.Temp("plain.out.prg"));
+        Assert.Equal(1, code);
+        Assert.Contains("not a compiled image", error);
+    }
+}
