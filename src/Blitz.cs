@@ -2321,6 +2321,9 @@ public sealed partial class Blitz
 		{
 			this.StoBuff();
 			this.rn_c = this.GetChr();
+			// In a tokenized line the exponent's sign is the + or - token.
+			if (this.rn_c == Blitz.TOK_MINUS) this.rn_c = (byte)'-';
+			else if (this.rn_c == Blitz.TOK_PLUS) this.rn_c = (byte)'+';
 			// bHadDot is set only after an exponent sign, so a repeated exponent sign is rejected;
 			// a decimal point does not set it.
 			if ((this.rn_c == '-') || (this.rn_c == '+'))

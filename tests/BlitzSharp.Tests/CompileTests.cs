@@ -97,6 +97,7 @@ public class CompileTests
     [InlineData("300", new byte[] { 0xA7, 0x01, 0x2C })]
     [InlineData("1.5", new byte[] { 0xA8, 0x81, 0x40, 0x00, 0x00, 0x00 })]
     [InlineData("40000", new byte[] { 0xA8, 0x90, 0x1C, 0x40, 0x00, 0x00 })]
+    [InlineData("1.5E-3", new byte[] { 0xA8, 0x77, 0x44, 0x9B, 0xA5, 0xE3 })]
     public void ConstantsTakeTheirShortestForm(string constant, byte[] expected)
     {
         byte[] image = Basic.Compile("10 A=" + constant);
