@@ -20,6 +20,7 @@ internal sealed class Structurer
     /// </summary>
     private readonly List<PcodeInstr> _code, _arrayInit;
     private readonly ArrayMap _arr;
+    private readonly HashSet<int> _targets;   // addresses that jumps land on
     private readonly Stack<Expr> _st = new();
     private readonly List<Stmt> _stmts = new();
     private int _nextStart;          // start address (in bytes-file coords) of the statement in progress
@@ -36,6 +37,7 @@ internal sealed class Structurer
         // The init list is scanned together with the main code so array names and dimension counts
         // are known for every array id used.
         _arr = new ArrayMap(arrayInit.Concat(code));
+        _targets = code.SelectMany(x => x.TargetAddrs ?? (x.TargetAddr is int t ? [t] : [])).ToHashSet();
     }
 
     public DecompiledProgram Build()
@@ -59,6 +61,8 @@ internal sealed class Structurer
     private void Process(List<PcodeInstr> list, ref int i, int end)
     {
         var ins = list[i];
+        // A PRINT left open by a trailing ';' or ',' ends where a jump lands, so the target starts a statement.
+        if (_print != null && _targets.Contains(ins.Addr)) FlushPrint(ins.Addr);
         if (TryPushExpr(ins)) return;                              // expressions stay anchored to their statement
 
         byte op = ins.Op;

@@ -28,6 +28,7 @@ public class DecompileTests
     [InlineData("10 OPEN 1,8,2,\"F\":PRINT#1,\"A\";B:INPUT#1,C$:GET#1,D$:CLOSE 1",
         "10 OPEN 1,8,2,\"F\":PRINT# 1,\"A\";B:INPUT# 1,C$:GET #1,D$:CLOSE 1")]
     [InlineData("10 READ A$,B\n20 DATA HI,42\n30 PRINT A$", "10 READ A$:READ B:PRINT A$\n20 DATA HI,42")]
+    [InlineData("10 PRINT \"A\";\n20 PRINT \"B\":GOTO 20", "10 PRINT \"A\";\n20 PRINT \"B\":GOTO 20")]
     [InlineData("10 A=1.1:B=40000:C=1.5E-3:D=1.5E-7", "10 A=1.1:B=4E4:C=.0015:D=1.5E-7")]
     public void EachStatementKindIsLiftedAndCompilesBackToTheSameBytes(string source, string text)
     {
