@@ -30,6 +30,10 @@ public class DecompileTests
     [InlineData("10 READ A$,B\n20 DATA HI,42\n30 PRINT A$", "10 READ A$:READ B:PRINT A$\n20 DATA HI,42")]
     [InlineData("10 PRINT \"A\";\n20 PRINT \"B\":GOTO 20", "10 PRINT \"A\";\n20 PRINT \"B\":GOTO 20")]
     [InlineData("10 A=1.1:B=40000:C=1.5E-3:D=1.5E-7", "10 A=1.1:B=4E4:C=.0015:D=1.5E-7")]
+    [InlineData("10 DIM B(3):POKE 53280,0:WAIT 198,1:SYS 49152:TI$=\"000000\":T=TI+ST+{PI}:CMD 4:RESTORE:CLR:STOP:NEW\n" +
+        "20 LOAD \"P\",8:SAVE \"P\",8:VERIFY \"P\",8:GET A$:INPUT B(1):READ C$(2):GOSUB 30:RUN\n30 RETURN",
+        "10 DIM B(3):POKE 53280,0:WAIT 198,1:SYS 49152:TI$=\"000000\":T=(TI+ST)+{PI}:CMD 4:RESTORE:CLR:STOP:NEW:" +
+        "LOAD \"P\",8:SAVE \"P\",8:VERIFY \"P\",8:GET A$:INPUT B(1):READ C$(2):GOSUB 20:CLR:GOTO 10\n20 RETURN")]
     public void EachStatementKindIsLiftedAndCompilesBackToTheSameBytes(string source, string text)
     {
         byte[] image = Basic.Compile(source);
