@@ -137,6 +137,7 @@ public sealed partial class Blitz
 	private const byte OP_PUSHTISTR = 175;
 	private const byte OP_PUSHINT10 = 186;
 	private const byte OP_STOEXTFLOAT = 224;
+	private const byte OP_STOEXTFLOAT2 = 225;
 	private const byte OP_STOEXTARRAY = 228;
 	private const byte OP_STOEXTARRAY2 = 229;
 
@@ -2048,8 +2049,8 @@ public sealed partial class Blitz
 	}
 
 	/// <summary>
-	/// IDs 0..31 store in one byte, up to 255 use an extended opcode, and 256..511 fold into one
-	/// opcode byte. Any higher ID emits nothing.
+	/// IDs 0..31 store in one byte, up to 255 use an extended opcode with a byte, and higher IDs
+	/// the second extended opcode with a word.
 	/// </summary>
 	private void GenStoVar(int ID)
 	{
@@ -2060,8 +2061,11 @@ public sealed partial class Blitz
 			this.GenByte(Blitz.OP_STOEXTFLOAT);
 			this.GenByte((byte)ID);
 		}
-		else if (ID < 512)
-			this.GenByte((byte)(0xe1 + (ID - 256)));
+		else
+		{
+			this.GenByte(Blitz.OP_STOEXTFLOAT2);
+			this.GenWord((ushort)ID);
+		}
 	}
 
 	private void GenStoArray(int ID)
@@ -2652,7 +2656,7 @@ public sealed partial class Blitz
 			this.nArrays++;
 		}
 
-		return n + n + 7;
+		return n;
 	}
 	/// <summary>
 	/// Forced ints are collected only in pass 1, and at most 256 are allowed.

@@ -202,10 +202,13 @@ internal sealed class PcodeDecoder
                 ins.Length = 2; ins.Mnemonic = "STOVAR";
                 return ins;
             case 0xE1:
+                // Variables from 256 on, past the reach of the one-byte 0xE0 form, take a word.
+                ins.Kind = OperandKind.ScalarStore; ins.VarId = WordLE(addr + 1);
+                ins.Length = 3; ins.Mnemonic = "STOVAR2";
+                return ins;
             case 0xE2:
             case 0xE3:
-                // These one-byte stores address variables 256, 257 and 258, past the reach of the
-                // one-byte 0xE0 form.
+                // These one-byte stores address variables 257 and 258.
                 ins.Kind = OperandKind.ScalarStore; ins.VarId = 256 + (op - 0xE1);
                 ins.Mnemonic = "STOVAR";
                 return ins;
@@ -312,7 +315,7 @@ internal enum OperandKind
     Operator, IntConst, FloatConst, StrConst,
     Func,            // built-in function (mnemonic from name table)
     ScalarValue,     // read scalar (PUSHV 0x80..0x9F)
-    ScalarStore,     // write scalar (STOVAR 0xC0..0xDF / 0xE0 nn / 0xE1..0xE3)
+    ScalarStore,     // write scalar (STOVAR 0xC0..0xDF / 0xE0 nn / 0xE1 nn nn / 0xE2..0xE3)
     ScalarAddr,      // scalar address (0xA0 nn / 0xA1 nn nn)
     ArrayRef,        // push array element ref (PUSHARR n / 0xA4 nn / 0xA5 nn nn)
     ArrayStore,      // store into array    (STOARRAY n / 0xE4 nn / 0xE5 nn nn)

@@ -1,3 +1,4 @@
+using BlitzSharp.Decompiler;
 using Xunit;
 
 namespace BlitzSharp.Tests;
@@ -68,6 +69,16 @@ public class CompileTests
         Assert.Equal(1, r.Warnings);
         Assert.Contains("Warning : " + message, r.Listing);
         Assert.NotNull(r.Program);
+    }
+
+    [Theory]
+    [InlineData("{0}(1)=1", 61)]   // arrays from 59 on: a first use must take the same id in both passes
+    [InlineData("{0}=1", 265)]     // variables from 256 on are stored with a word id
+    public void ManyArraysOrVariablesGiveAnImageThatDecompilesAndCompilesBack(string use, int count)
+    {
+        var uses = Enumerable.Range(0, count).Select(k => string.Format(use, k < 26 ? $"{(char)('A' + k)}" : $"{(char)('A' + (k - 26) / 10)}{(k - 26) % 10}"));
+        byte[] image = Basic.Compile("10 GOTO 30\n" + string.Join("\n", uses.Chunk(30).Select((c, n) => $"{20 + n} " + string.Join(":", c))) + "\n30 PRINT");
+        Assert.Equal(image, new Blitz(BlitzDecompiler.Decompile(image).Prg, false).Run().Program);
     }
 
     [Fact]
