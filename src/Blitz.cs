@@ -225,7 +225,9 @@ public sealed partial class Blitz
 		byte[] buff = new byte[5];
 		int i;
 
-		if (this.ReadNum(out i, buff) != 1)
+		// A whole number from 32768 on comes back as a float, with its value in i.
+		int ret = this.ReadNum(out i, buff);
+		if ((ret != 1) && !((ret == 2) && (i > 32767)))
 		{
 			if (bMust) this.Error(Blitz.Err.Syntax);
 			else return -1;
@@ -2348,6 +2350,8 @@ public sealed partial class Blitz
 		if ((ival > 32767) || (dval != val))
 		{
 			this.MakeCBMFloat(val, pFlt);
+			// A whole number above 32767 still gives its value, for a line number.
+			if (dval == val) pInt = ival;
 			ret = 2;
 		}
 		else
@@ -2542,6 +2546,7 @@ public sealed partial class Blitz
 	{
 		int n = this.GetVarindex(name);
 		if (n == -1) n = this.EnterVar(name);
+		else this.VarTable[n].bDefined = 1;
 		return n * 7 + 2;
 	}
 
