@@ -20,15 +20,15 @@ public sealed partial class Blitz
 	private const int TYPE_INT = 3;
 	private const int TYPE_NUM = 4;
 
-	private const ushort TIName__ = 0x4954;
-	private const ushort STName__ = 0x5453;
-	private const ushort TIDName__ = 0xC954;
+	private const ushort TIName = 0x4954;
+	private const ushort STName = 0x5453;
+	private const ushort TIStrName = 0xC954;
 
 	private const byte TOK_GOTO = 0x89;
 	private const byte TOK_GOSUB = 0x8D;
 	private const byte TOK_RETURN = 0x8E;
-	private const byte TOKEN_PRINTSTRN = 0x98;
-	private const byte TOKEN_PRINT = 0x99;
+	private const byte TOK_PRINTN = 0x98;
+	private const byte TOK_PRINT = 0x99;
 	private const byte TOK_TAB = 0xA3;
 	private const byte TOK_TO = 0xA4;
 	private const byte TOK_FN = 0xA5;
@@ -121,9 +121,9 @@ public sealed partial class Blitz
 	private const byte OP_SETTI = 86;
 	private const byte OP_INPUTPULL_MORE = 87;
 	private const byte OP_IFRETURN = 88;
-	private const byte TOKEN_LOAD = 93;
-	private const byte TOKEN_SAVE = 94;
-	private const byte TOKEN_VERIFY = 95;
+	private const byte OP_LOAD = 93;
+	private const byte OP_SAVE = 94;
+	private const byte OP_VERIFY = 95;
 	private const byte OP_OPEN = 96;
 	private const byte OP_CLOSE = 97;
 	private const byte OP_PUSHEXTFLOAT = 160;
@@ -303,11 +303,11 @@ public sealed partial class Blitz
 						if (Comma)
 						{
 							this.GenByte(Blitz.OP_PRINTSTRNULL);
-							if (Token == Blitz.TOKEN_PRINTSTRN) this.GenByte(Blitz.OP_PRINTCRNULL);
+							if (Token == Blitz.TOK_PRINTN) this.GenByte(Blitz.OP_PRINTCRNULL);
 						}
 						else
 						{
-							if (Token == Blitz.TOKEN_PRINTSTRN) this.GenByte(Blitz.OP_PRINTLN);
+							if (Token == Blitz.TOK_PRINTN) this.GenByte(Blitz.OP_PRINTLN);
 							else this.GenByte(Blitz.OP_PRINTNL);
 						}
 					}
@@ -315,11 +315,11 @@ public sealed partial class Blitz
 					{
 						if (Comma)
 						{
-							if (Token == Blitz.TOKEN_PRINTSTRN) this.GenByte(Blitz.OP_PRINTCRNULL);
+							if (Token == Blitz.TOK_PRINTN) this.GenByte(Blitz.OP_PRINTCRNULL);
 						}
 						else
 						{
-							if (Token == Blitz.TOKEN_PRINTSTRN) this.GenByte(Blitz.OP_PRINTCR);
+							if (Token == Blitz.TOK_PRINTN) this.GenByte(Blitz.OP_PRINTCR);
 							else this.GenByte(Blitz.OP_PRINTNULL);
 						}
 					}
@@ -404,7 +404,7 @@ public sealed partial class Blitz
 
 		int i = 0;
 		int max = 2;
-		if (Token == Blitz.TOKEN_LOAD) max = 3;
+		if (Token == Blitz.OP_LOAD) max = 3;
 
 		// Each argument gets its own buffer, and they are merged last to first so the filename
 		// ends up on top of the stack. LOAD allows 3 arguments, SAVE and VERIFY 2, and fewer than
@@ -613,8 +613,8 @@ public sealed partial class Blitz
 		{
 			// TI and ST are read-only; TI$ is assigned through OP_SETTI and not through a variable
 			// slot.
-			if ((name == Blitz.TIName__) || (name == Blitz.STName__)) this.Error(Blitz.Err.IllegalAssignment);
-			if (name == Blitz.TIDName__)
+			if ((name == Blitz.TIName) || (name == Blitz.STName)) this.Error(Blitz.Err.IllegalAssignment);
+			if (name == Blitz.TIStrName)
 				bTIStr = true;
 			else
 				ID = this.RefVar(name);
@@ -807,17 +807,17 @@ public sealed partial class Blitz
 
 	private void CompLoad()
 	{
-		this.LoadSaveVerify(Blitz.TOKEN_LOAD);
+		this.LoadSaveVerify(Blitz.OP_LOAD);
 	}
 
 	private void CompSave()
 	{
-		this.LoadSaveVerify(Blitz.TOKEN_SAVE);
+		this.LoadSaveVerify(Blitz.OP_SAVE);
 	}
 
 	private void CompVerify()
 	{
-		this.LoadSaveVerify(Blitz.TOKEN_VERIFY);
+		this.LoadSaveVerify(Blitz.OP_VERIFY);
 	}
 
 	private void CompDef()
@@ -868,14 +868,14 @@ public sealed partial class Blitz
 		if (this.TryChr((byte)','))
 		{
 			this.GenByte(Blitz.OP_CMD);
-			this.Print(Blitz.TOKEN_PRINTSTRN);
+			this.Print(Blitz.TOK_PRINTN);
 		}
 		else this.GenByte(Blitz.OP_PRINTCR);
 	}
 
 	private void CompPrint()
 	{
-		this.Print(Blitz.TOKEN_PRINT);
+		this.Print(Blitz.TOK_PRINT);
 	}
 
 	private void CompCont()
@@ -1593,19 +1593,19 @@ public sealed partial class Blitz
 			}
 			else
 			{
-				if (name == Blitz.TIName__)
+				if (name == Blitz.TIName)
 				{
 					this.GenByte(Blitz.OP_PUSHTI);
 					this.PushTypestack(Blitz.TYPE_NUM);
 					return;
 				}
-				else if (name == Blitz.STName__)
+				else if (name == Blitz.STName)
 				{
 					this.GenByte(Blitz.OP_PUSHST);
 					this.PushTypestack(Blitz.TYPE_NUM);
 					return;
 				}
-				else if (name == Blitz.TIDName__)
+				else if (name == Blitz.TIStrName)
 				{
 					this.GenByte(Blitz.OP_PUSHTISTR);
 					this.PushTypestack(Blitz.TYPE_STR);
@@ -1657,7 +1657,7 @@ public sealed partial class Blitz
 
 						// Actually, the maximum length is 0xff, because BSTLEN is given by a
 						// single byte!
-						byte nStrConst; // bslDataConst or BSLDataConstLong
+						byte iFirst; // where the short or the long form starts in work
 						// String constants shorter than 8 characters put their length in the
 						// opcode byte. Longer ones use 0xE7 plus a length byte, which limits them
 						// to 255.
@@ -1665,19 +1665,19 @@ public sealed partial class Blitz
 						{
 							work[1] = (byte)(0xe8 + n);
 							r = n + 1;
-							nStrConst = 1;
+							iFirst = 1;
 						}
 						else
 						{
 							work[0] = 0xe7;
 							work[1] = (byte)n;
 							r = n + 2;
-							nStrConst = 0;
+							iFirst = 0;
 						}
 
 						for (int w = 0; w < r; w++)
 						{
-							this.GenByte(work[nStrConst++]);
+							this.GenByte(work[iFirst++]);
 						}
 
 						this.PushTypestack(Blitz.TYPE_STR);
@@ -2219,13 +2219,11 @@ public sealed partial class Blitz
 		this.List("=================================================================\n");
 		for (int i = 0; i < this.nLines; i++)
 		{
-			this.List("{0} : {1} ${2}\n", PadDec(this.LineTable[i].Linenr, 5), PadDec(this.LineTable[i].Address, 5), HexW(this.LineTable[i].Address));
+			this.List("{0} : {1} ${2}\n", PadDec(this.LineTable[i].Linenr, 5), PadDec(this.LineTable[i].Address, 5), Hex4(this.LineTable[i].Address));
 		}
 		this.ListCR();
 		this.ListCR();
 	}
-
-	private static string HexW(int v) => v.ToString("X4");
 	/// <summary>
 	/// Converts an IEEE double into a 5-byte form: a biased exponent byte, then 4 mantissa bytes
 	/// with the sign in the top bit of the first one. A zero exponent field gives exponent byte 0.
@@ -2306,7 +2304,7 @@ public sealed partial class Blitz
 
 		double val;
 		int ival, ret;
-		bool bHadDot = false;
+		bool bHadExpSign = false;
 
 		this.rn_c = this.GetChr();
 		if (!IsDigit(this.rn_c) && (this.rn_c != '.'))
@@ -2330,12 +2328,11 @@ public sealed partial class Blitz
 			// In a tokenized line the exponent's sign is the + or - token.
 			if (this.rn_c == Blitz.TOK_MINUS) this.rn_c = (byte)'-';
 			else if (this.rn_c == Blitz.TOK_PLUS) this.rn_c = (byte)'+';
-			// bHadDot is set only after an exponent sign, so a repeated exponent sign is rejected;
-			// a decimal point does not set it.
+			// A repeated exponent sign is rejected.
 			if ((this.rn_c == '-') || (this.rn_c == '+'))
 			{
-				if (bHadDot) this.Error(Blitz.Err.NumberFormat);
-				bHadDot = true;
+				if (bHadExpSign) this.Error(Blitz.Err.NumberFormat);
+				bHadExpSign = true;
 				this.StoBuff(); this.rn_c = this.GetChr();
 			}
 			this.GetDigs();
@@ -2484,7 +2481,7 @@ public sealed partial class Blitz
 	}
 	private int RefVar(ushort name)
 	{
-		if ((name == Blitz.TIName__) || (name == Blitz.STName__)) this.Error(Blitz.Err.IllegalAssignment);
+		if ((name == Blitz.TIName) || (name == Blitz.STName)) this.Error(Blitz.Err.IllegalAssignment);
 		int n = this.GetVarindex(name);
 		if (n == -1) n = this.EnterVar(name);
 		return n;
