@@ -377,7 +377,7 @@ public sealed partial class Blitz
 		if ((this.Pass == 2) && (codeaddr == 0)) this.Error(Blitz.Err.UndefdStatement);
 
 		this.GenByte(Token);
-		this.GenWord((ushort)codeaddr, 1);
+		this.GenWord((ushort)codeaddr, Blitz.HIFIRST);
 	}
 
 	private void WaitPoke(byte Token)
@@ -453,7 +453,7 @@ public sealed partial class Blitz
 	{
 		ushort name = this.ReadVarname(out int type, out bool array);
 		if (name == 0) this.Error(Blitz.Err.VarExp);
-		if ((type == 2) || array) this.Error(Blitz.Err.TypeMismatch);
+		if ((type == Blitz.TYPE_STR) || array) this.Error(Blitz.Err.TypeMismatch);
 
 		int ID = this.RefVar(name);
 		this.SynChk(Blitz.TOK_EQUAL);
@@ -484,7 +484,7 @@ public sealed partial class Blitz
 			}
 			else
 			{
-				if ((type == 2) || array) this.Error(Blitz.Err.TypeMismatch);
+				if ((type == Blitz.TYPE_STR) || array) this.Error(Blitz.Err.TypeMismatch);
 				int ID = this.RefVar(name);
 				this.GenPushVarAddress(ID, type, array);
 				this.GenByte(Blitz.OP_NEXT);
@@ -557,7 +557,7 @@ public sealed partial class Blitz
 			this.GenByte(Blitz.OP_DIM);
 			this.GenByte((byte)nDims);
 			this.GenWord(name);
-			this.GenWord((ushort)ID, 1);
+			this.GenWord((ushort)ID, Blitz.HIFIRST);
 		} while (this.TryChr((byte)','));
 	}
 
@@ -583,7 +583,7 @@ public sealed partial class Blitz
 
 			this.GenPushVarAddress(ID, type, array);
 
-			if (type == 2)
+			if (type == Blitz.TYPE_STR)
 			{
 				this.GenByte(Blitz.OP_READSTRING);
 			}
@@ -623,11 +623,11 @@ public sealed partial class Blitz
 		this.SynChk(Blitz.TOK_EQUAL);
 
 		// Integer and float targets both take a numeric expression; only strings need a string.
-		if (type != 2) type = 4;
+		if (type != Blitz.TYPE_STR) type = Blitz.TYPE_NUM;
 
 		int t2 = this.Expression();
 		if (type != t2) this.Error(Blitz.Err.TypeMismatch);
-		if (bTIStr && (t2 != 2)) this.Error(Blitz.Err.TypeMismatch);
+		if (bTIStr && (t2 != Blitz.TYPE_STR)) this.Error(Blitz.Err.TypeMismatch);
 
 		if (bArray) this.GenStoArray(ID);
 		else if (bTIStr) this.GenByte(Blitz.OP_SETTI);
@@ -649,7 +649,7 @@ public sealed partial class Blitz
 		if ((this.Pass == 2) && (codeaddr == 0)) this.Error(Blitz.Err.UndefdStatement);
 
 		this.GenByte(Blitz.OP_GOTO);
-		this.GenWord((ushort)codeaddr, 1);
+		this.GenWord((ushort)codeaddr, Blitz.HIFIRST);
 	}
 	private void CompIf()
 	{
@@ -663,7 +663,7 @@ public sealed partial class Blitz
 			codeaddr = this.GetLineaddress(linenum);
 			if ((this.Pass == 2) && (codeaddr == 0)) this.Error(Blitz.Err.UndefdStatement);
 
-			this.GenWord((ushort)codeaddr, 1);
+			this.GenWord((ushort)codeaddr, Blitz.HIFIRST);
 		}
 		else
 		{
@@ -675,7 +675,7 @@ public sealed partial class Blitz
 				codeaddr = this.GetLineaddress(linenum);
 				if (this.Pass == 2 && (codeaddr == 0)) this.Error(Blitz.Err.UndefdStatement);
 
-				this.GenWord((ushort)codeaddr, 1);
+				this.GenWord((ushort)codeaddr, Blitz.HIFIRST);
 			}
 			else
 			{
@@ -686,7 +686,7 @@ public sealed partial class Blitz
 					codeaddr = this.GetLineaddress(linenum);
 					if ((this.Pass == 2) && (codeaddr == 0)) this.Error(Blitz.Err.UndefdStatement);
 
-					this.GenWord((ushort)codeaddr, 1);
+					this.GenWord((ushort)codeaddr, Blitz.HIFIRST);
 				}
 				else
 				{
@@ -749,7 +749,7 @@ public sealed partial class Blitz
 				{
 					bDone = true;
 					ushort name = this.ReadVarname(out int type, out bool array);
-					if ((name != 0) && (type == 1) && !array)
+					if ((name != 0) && (type == Blitz.TYPE_VAR) && !array)
 					{
 						this.AddForcedInt(name);
 						bDone = false;
@@ -792,7 +792,7 @@ public sealed partial class Blitz
 			int codeaddr = this.GetLineaddress(linenum);
 			if (this.Pass == 2 && (codeaddr == 0)) this.Error(Blitz.Err.UndefdStatement);
 
-			this.GenWord((ushort)codeaddr, 1);
+			this.GenWord((ushort)codeaddr, Blitz.HIFIRST);
 		} while (this.TryChr((byte)','));
 
 		// The byte after the ON opcode holds the size of the jump list in bytes plus 1; two
@@ -826,7 +826,7 @@ public sealed partial class Blitz
 		ushort name = this.ReadVarname(out int type, out bool array);
 		if (name == 0) this.Error(Blitz.Err.VarExp);
 		// FN names have to be float and followed by '(', as ReadVarname reports it.
-		if (type != 1 || !array) this.Error(Blitz.Err.Syntax);
+		if (type != Blitz.TYPE_VAR || !array) this.Error(Blitz.Err.Syntax);
 
 		// A function name carries bit 7 of its low byte and has bit 15 clear, so it never collides
 		// with a plain, string or integer variable.
@@ -846,7 +846,7 @@ public sealed partial class Blitz
 
 		name = this.ReadVarname(out type, out array);
 		if (name == 0) this.Error(Blitz.Err.VarExp);
-		if (type != 1 || array) this.Error(Blitz.Err.TypeMismatch);
+		if (type != Blitz.TYPE_VAR || array) this.Error(Blitz.Err.TypeMismatch);
 
 		this.RefVar(name);
 		this.SynChk((byte)')');
@@ -1132,7 +1132,7 @@ public sealed partial class Blitz
 	/// </summary>
 	private void CompToken(byte Tok)
 	{
-		if (Tok is >= 0x80 and <= 0xa2)
+		if (Tok is >= V2.END and <= V2.NEW)
 			this.dispatch[Tok - 0x80]();
 		else
 			this.Error(Blitz.Err.UnknownBasicToken);
@@ -1165,7 +1165,7 @@ public sealed partial class Blitz
 				this.UngetChr();
 				// A statement that does not start with a token is compiled as an implicit LET,
 				// which sits at index 8 of the dispatch table.
-				this.CompToken(0x88);
+				this.CompToken(V2.LET);
 			}
 
 			c = this.GetChr();
@@ -1264,7 +1264,7 @@ public sealed partial class Blitz
 
 		// Line 64000 is a sentinel for the final END; it lies above every real line (those stop at
 		// 63999), so FindNextline on the last real line still finds an address.
-		this.AddLine(64000, this.GenGetIndex(), true);
+		this.AddLine(Blitz.MAXLINENUM, this.GenGetIndex(), true);
 		this.GenByte(Blitz.OP_END);
 
 		this.ListCR();
@@ -1312,7 +1312,7 @@ public sealed partial class Blitz
 		start = this.GenGetIndex();
 		this.GenByte(Blitz.OP_END);
 		end = this.GenGetIndex();
-		this.curLine = 64000;
+		this.curLine = Blitz.MAXLINENUM;
 		this.Listcode(start, end);
 		this.ListCR();
 		this.ListCR();
@@ -1519,7 +1519,7 @@ public sealed partial class Blitz
 		byte c;
 		do
 		{
-			if (this.Expression2() != 4) this.Error(Blitz.Err.TypeMismatch);
+			if (this.Expression2() != Blitz.TYPE_NUM) this.Error(Blitz.Err.TypeMismatch);
 
 			nDims++;
 			c = this.GetChr();
@@ -1532,7 +1532,7 @@ public sealed partial class Blitz
 	{
 		// all functions have the form "FUNC(numexpr)"
 		this.SynChk((byte)'(');
-		if (this.Expression2() != 4) this.Error(Blitz.Err.TypeMismatch);
+		if (this.Expression2() != Blitz.TYPE_NUM) this.Error(Blitz.Err.TypeMismatch);
 		this.SynChk((byte)')');
 		this.GenByte(pCode);
 		this.PushTypestack(Blitz.TYPE_NUM);
@@ -1541,7 +1541,7 @@ public sealed partial class Blitz
 	{
 		// all functions have the form "FUNC(strexpr)"
 		this.SynChk((byte)'(');
-		if (this.Expression2() != 2) this.Error(Blitz.Err.TypeMismatch);
+		if (this.Expression2() != Blitz.TYPE_STR) this.Error(Blitz.Err.TypeMismatch);
 		this.SynChk((byte)')');
 		this.GenByte(pCode);
 		this.PushTypestack(Blitz.TYPE_NUM);
@@ -1551,7 +1551,7 @@ public sealed partial class Blitz
 	{
 		// all functions have the form "FUNC(numexpr)"
 		this.SynChk((byte)'(');
-		if (this.Expression2() != 4) this.Error(Blitz.Err.TypeMismatch);
+		if (this.Expression2() != Blitz.TYPE_NUM) this.Error(Blitz.Err.TypeMismatch);
 		this.SynChk((byte)')');
 		this.GenByte(pCode);
 		this.PushTypestack(Blitz.TYPE_STR);
@@ -1561,13 +1561,13 @@ public sealed partial class Blitz
 	{
 		// left$(),right$(),mid$
 		this.SynChk((byte)'(');
-		if (this.Expression2() != 2) this.Error(Blitz.Err.TypeMismatch);
+		if (this.Expression2() != Blitz.TYPE_STR) this.Error(Blitz.Err.TypeMismatch);
 		this.SynChk((byte)',');
-		if (this.Expression2() != 4) this.Error(Blitz.Err.TypeMismatch);
+		if (this.Expression2() != Blitz.TYPE_NUM) this.Error(Blitz.Err.TypeMismatch);
 		if (pCode == Blitz.OP_MIDSTR)
 		{
 			this.SynChk((byte)',');
-			if (this.Expression2() != 4) this.Error(Blitz.Err.TypeMismatch);
+			if (this.Expression2() != Blitz.TYPE_NUM) this.Error(Blitz.Err.TypeMismatch);
 		}
 		this.SynChk((byte)')');
 
@@ -1663,13 +1663,13 @@ public sealed partial class Blitz
 						// to 255.
 						if (n < 8)
 						{
-							work[1] = (byte)(0xe8 + n);
+							work[1] = (byte)(BL.PUSHSTR0 + n);
 							r = n + 1;
 							iFirst = 1;
 						}
 						else
 						{
-							work[0] = 0xe7;
+							work[0] = BL.PUSHSTRN;
 							work[1] = (byte)n;
 							r = n + 2;
 							iFirst = 0;
@@ -1693,7 +1693,7 @@ public sealed partial class Blitz
 						type = this.Expression2();
 						this.SynChk((byte)')');
 						this.GenByte(Blitz.OP_CALL0);
-						this.GenWord((ushort)fnID, 1);
+						this.GenWord((ushort)fnID, Blitz.HIFIRST);
 						this.PushTypestack(Blitz.TYPE_NUM);
 						break;
 
@@ -1747,7 +1747,7 @@ public sealed partial class Blitz
 		{
 			this.Primary();
 			int t2 = this.PopTypestack();
-			if ((this.PopTypestack() != 4) || (t2 != 4)) this.Error(Blitz.Err.TypeMismatch);
+			if ((this.PopTypestack() != Blitz.TYPE_NUM) || (t2 != Blitz.TYPE_NUM)) this.Error(Blitz.Err.TypeMismatch);
 			this.GenByte(Blitz.OP_EXP);
 			this.PushTypestack(Blitz.TYPE_NUM);
 			op = this.GetChr();
@@ -1761,7 +1761,7 @@ public sealed partial class Blitz
 		if ((thisop == Blitz.TOK_MINUS) || (thisop == Blitz.TOK_PLUS))
 		{
 			this.UnaryExpression();
-			if (this.PopTypestack() != 4) this.Error(Blitz.Err.TypeMismatch);
+			if (this.PopTypestack() != Blitz.TYPE_NUM) this.Error(Blitz.Err.TypeMismatch);
 			if (thisop == Blitz.TOK_MINUS) this.GenByte(Blitz.OP_NEG);
 			this.PushTypestack(Blitz.TYPE_NUM);
 		}
@@ -1780,7 +1780,7 @@ public sealed partial class Blitz
 		{
 			this.UnaryExpression();
 			int t2 = this.PopTypestack();
-			if ((this.PopTypestack() != 4) || (t2 != 4)) this.Error(Blitz.Err.TypeMismatch);
+			if ((this.PopTypestack() != Blitz.TYPE_NUM) || (t2 != Blitz.TYPE_NUM)) this.Error(Blitz.Err.TypeMismatch);
 			if (op == Blitz.TOK_MULT) this.GenByte(Blitz.OP_MULT);
 			else this.GenByte(Blitz.OP_DIV);
 			this.PushTypestack(Blitz.TYPE_NUM);
@@ -1839,7 +1839,7 @@ public sealed partial class Blitz
 		if (op == Blitz.TOK_NOT)
 		{
 			this.NotExpression();
-			if (this.PopTypestack() != 4) this.Error(Blitz.Err.TypeMismatch);
+			if (this.PopTypestack() != Blitz.TYPE_NUM) this.Error(Blitz.Err.TypeMismatch);
 			this.GenByte(Blitz.OP_BNOT);
 			this.PushTypestack(Blitz.TYPE_NUM);
 		}
@@ -1859,7 +1859,7 @@ public sealed partial class Blitz
 		{
 			this.NotExpression();
 			int t2 = this.PopTypestack();
-			if ((this.PopTypestack() != 4) || (t2 != 4)) this.Error(Blitz.Err.TypeMismatch);
+			if ((this.PopTypestack() != Blitz.TYPE_NUM) || (t2 != Blitz.TYPE_NUM)) this.Error(Blitz.Err.TypeMismatch);
 			this.GenByte(Blitz.OP_BAND);
 			this.PushTypestack(Blitz.TYPE_NUM);
 			op = this.GetChr();
@@ -1876,7 +1876,7 @@ public sealed partial class Blitz
 		{
 			this.AndExpression();
 			int t2 = this.PopTypestack();
-			if ((this.PopTypestack() != 4) || (t2 != 4)) this.Error(Blitz.Err.TypeMismatch);
+			if ((this.PopTypestack() != Blitz.TYPE_NUM) || (t2 != Blitz.TYPE_NUM)) this.Error(Blitz.Err.TypeMismatch);
 			this.GenByte(Blitz.OP_BOR);
 			this.PushTypestack(Blitz.TYPE_NUM);
 			op = this.GetChr();
@@ -1899,12 +1899,12 @@ public sealed partial class Blitz
 
 	private void NumExpression()
 	{
-		if (this.Expression() != 4) this.Error(Blitz.Err.TypeMismatch);
+		if (this.Expression() != Blitz.TYPE_NUM) this.Error(Blitz.Err.TypeMismatch);
 	}
 
 	private void StringExpression()
 	{
-		if (this.Expression() != 2) this.Error(Blitz.Err.TypeMismatch);
+		if (this.Expression() != Blitz.TYPE_STR) this.Error(Blitz.Err.TypeMismatch);
 	}
 	private void InitGen()
 	{
@@ -2010,23 +2010,23 @@ public sealed partial class Blitz
 	{
 		if (c < 16)
 		{
-			buff[0] = (byte)(0xb0 | (c & 0x0f));
+			buff[0] = (byte)(BL.PUSHCS1 | (c & 0x0f));
 			n = 1;
 		}
 		else if (c < 32)
 		{
-			buff[0] = (byte)(0xf0 | (c - 16));
+			buff[0] = (byte)(BL.PUSHCS2 | (c - 16));
 			n = 1;
 		}
 		else if (c < 256)
 		{
-			buff[0] = 0xa6;
+			buff[0] = BL.PUSHC;
 			buff[1] = (byte)c;
 			n = 2;
 		}
 		else
 		{
-			buff[0] = 0xa7;
+			buff[0] = BL.PUSHC2;
 			buff[1] = (byte)((c >> 8) & 0xff);
 			buff[2] = (byte)(c & 0xff);
 			n = 3;
@@ -2057,7 +2057,7 @@ public sealed partial class Blitz
 	private void GenStoVar(int ID)
 	{
 		if (ID < 32)
-			this.GenByte((byte)(0xc0 + ID));
+			this.GenByte((byte)(BL.STOVARQ + ID));
 		else if (ID < 256)
 		{
 			this.GenByte(Blitz.OP_STOEXTFLOAT);
@@ -2102,7 +2102,7 @@ public sealed partial class Blitz
 		else
 		{
 			if (ID < 32)
-				this.GenByte((byte)(0x80 + ID));
+				this.GenByte((byte)(BL.PUSHV + ID));
 			else if (ID < 256)
 			{
 				this.GenByte(Blitz.OP_PUSHEXTFLOAT);
@@ -2137,7 +2137,7 @@ public sealed partial class Blitz
 			// always go through the extended form.
 			if ((type == Blitz.TYPE_STR) && (ID < 32))
 			{
-				this.GenByte((byte)(0x80 + ID));
+				this.GenByte((byte)(BL.PUSHV + ID));
 			}
 			else if (ID < 256)
 			{
@@ -2565,7 +2565,7 @@ public sealed partial class Blitz
 			this.PdataIx++;
 		}
 
-		this.Pdata[this.PdataIx] = 16;
+		this.Pdata[this.PdataIx] = Blitz.OP_DIM;
 		this.PdataIx++;
 
 		this.Pdata[this.PdataIx] = 1;
@@ -2593,7 +2593,7 @@ public sealed partial class Blitz
 					this.PdataIx++;
 				}
 
-				this.Pdata[this.PdataIx] = 16;
+				this.Pdata[this.PdataIx] = Blitz.OP_DIM;
 				this.PdataIx++;
 
 				this.Pdata[this.PdataIx] = (byte)this.ArrayTable[i].nDims;
@@ -2793,17 +2793,18 @@ public sealed partial class Blitz
 
 	private static readonly Dictionary<int, string> Errors = new()
 	{
-		{ 1, "Syntax" }, { 2, "Linenum too big" }, { 3, "Float name expected" },
-		{ 4, "Expected" }, { 5, "Number format" }, { 6, "Undefined function" },
-		{ 7, "Var expected" }, { 8, "TYpe mismatch" }, { 9, "Overflow" },
-		{ 10, "Formula too complex" }, { 11, "Illegal assignment" },
-		{ 12, "Illegal command" }, { 13, "Undef'd statement" },
-		{ 14, "FI table overflow" }, { 15, "Unknown BASIC token" },
-		{ 16, "Program too big" },
+		{ Blitz.Err.Syntax, "Syntax" }, { Blitz.Err.LineNumTooBig, "Linenum too big" },
+		{ Blitz.Err.FloatExpected, "Float name expected" }, { Blitz.Err.ExpectedChar, "Expected" },
+		{ Blitz.Err.NumberFormat, "Number format" }, { Blitz.Err.UndefFunc, "Undefined function" },
+		{ Blitz.Err.VarExp, "Var expected" }, { Blitz.Err.TypeMismatch, "TYpe mismatch" }, { Blitz.Err.Overflow, "Overflow" },
+		{ Blitz.Err.FormulaTooComplex, "Formula too complex" }, { Blitz.Err.IllegalAssignment, "Illegal assignment" },
+		{ Blitz.Err.IllegalCommand, "Illegal command" }, { Blitz.Err.UndefdStatement, "Undef'd statement" },
+		{ Blitz.Err.ForcedIntOverflow, "FI table overflow" }, { Blitz.Err.UnknownBasicToken, "Unknown BASIC token" },
+		{ Blitz.Err.ProgramTooBig, "Program too big" },
 	};
 
 	private static readonly Dictionary<int, string> WarningMsgs = new()
 	{
-		{ 1, "array dimensions changed " }, { 2, "array redimensioned      " },
+		{ Blitz.Warning.ChangedArrayDim, "array dimensions changed " }, { Blitz.Warning.ArrayRedimensioned, "array redimensioned      " },
 	};
 }
