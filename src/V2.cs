@@ -6,13 +6,13 @@ namespace BlitzSharp;
 internal static class V2
 {
     // ---- Control / stream statements: 0x80–0xA9 ----
-    public const byte END = 128;
     /// <summary>
     /// Codes run contiguously from END at 128 (0x80) up to STEP at 169 (0xA9), so every token byte
     /// has its high bit set and cannot collide with a 7-bit ASCII character in a stored line.
     /// Values are fixed by the stored program format, so renumbering or inserting a member breaks
     /// decoding of existing programs.
     /// </summary>
+    public const byte END = 128;
     public const byte FOR = 129;
     public const byte NEXT = 130;
     public const byte DATA = 131;
@@ -47,11 +47,11 @@ internal static class V2
     public const byte CLOSE = 160;
     public const byte GET = 161;
     public const byte NEW = 162;
-    public const byte TAB = 163;
     /// <summary>
     /// TAB through STEP sit in the statement range but only ever appear inside other statements,
     /// never as a line's leading keyword.
     /// </summary>
+    public const byte TAB = 163;
     public const byte TO = 164;     // FOR ... TO ...
     public const byte FN = 165;
     public const byte SPC = 166;
@@ -60,10 +60,10 @@ internal static class V2
     public const byte STEP = 169;
 
     // ---- Operators: 0xAA–0xB3 ----
-    public const byte ADD = 170;    // +
     /// <summary>
     /// The operators continue straight on from STEP, so ADD is 170 (0xAA) and LSS is 179 (0xB3).
     /// </summary>
+    public const byte ADD = 170;    // +
     public const byte SUB = 171;    // minus
     public const byte MUL = 172;    // *
     public const byte DIV = 173;    // /
