@@ -7,9 +7,8 @@ namespace BlitzSharp.Decompiler;
 internal sealed class PcodeDecoder
 {
     private readonly BlitzImage _img;
-    private readonly byte[] _file;
 
-    public PcodeDecoder(BlitzImage img) { _img = img; _file = img.File; }
+    public PcodeDecoder(BlitzImage img) { _img = img; }
 
     /// <summary>Decodes instructions from startAddr up to (not including) endAddr.</summary>
     public List<PcodeInstr> Decode(int startAddr, int endAddr)
@@ -31,13 +30,7 @@ internal sealed class PcodeDecoder
     }
 
     /// <summary>Byte at a virtual address; 0 outside the file.</summary>
-    private byte B(int addr)
-    {
-        int off = _img.Off(addr);
-        // Unmapped or out-of-range addresses read as 0, so truncated operands decode as zeros
-        // instead of throwing.
-        return off < 0 || off >= _file.Length ? (byte)0 : _file[off];
-    }
+    private byte B(int addr) => _img.ByteAt(addr);
 
     /// <summary>
     /// Operand words are stored both ways: jump targets and 0xA7 constants are big-endian, variable
