@@ -65,7 +65,7 @@ internal sealed class CallExpr : Expr
     /// <summary>
     /// Token 165 is FN; the letters and argument follow as plain text.
     /// </summary>
-    public override void Emit(BasOut o) { o.Token(165, "FN"); o.Text(Letters); o.Text("("); Arg.Emit(o); o.Text(")"); }
+    public override void Emit(BasOut o) { o.Token(V2.FN, "FN"); o.Text(Letters); o.Text("("); Arg.Emit(o); o.Text(")"); }
 }
 
 internal sealed class BinExpr : Expr
@@ -86,8 +86,8 @@ internal sealed class UnaryExpr : Expr
     {
         // Op 0x0F is NOT and gets a trailing space so the operand does not run into the keyword;
         // any other op is treated as unary minus.
-        if (Op == 0x0F) { o.Token(168, "NOT"); o.Text(" "); }
-        else o.Token(171, "-");
+        if (Op == BL.NOT) { o.Token(V2.NOT, "NOT"); o.Text(" "); }
+        else o.Token(V2.SUB, "-");
         Child(o, X);
     }
 }

@@ -20,7 +20,7 @@ internal sealed class SAssign : Stmt
     /// <summary>
     /// Token 0xB2 is "=" in assignments, so the listing stays tokenised rather than plain text.
     /// </summary>
-    public override void Emit(BasOut o) { o.Text(Var); o.Token(0xB2, "="); Rhs.Emit(o); }
+    public override void Emit(BasOut o) { o.Text(Var); o.Token(V2.EQL, "="); Rhs.Emit(o); }
 }
 
 /// <summary>Indexed store: NAME(i,...) = rhs</summary>
@@ -33,7 +33,7 @@ internal sealed class SArrAssign : Stmt
     {
         o.Text(Name); o.Text("(");
         for (int k = 0; k < Idx.Count; k++) { if (k > 0) o.Text(","); Idx[k].Emit(o); }
-        o.Text(")"); o.Token(0xB2, "="); Rhs.Emit(o);
+        o.Text(")"); o.Token(V2.EQL, "="); Rhs.Emit(o);
     }
 }
 
@@ -41,7 +41,7 @@ internal sealed class SArrAssign : Stmt
 internal sealed class STiAssign : Stmt
 {
     public Expr Rhs = default!;
-    public override void Emit(BasOut o) { o.Text("TI$"); o.Token(0xB2, "="); Rhs.Emit(o); }
+    public override void Emit(BasOut o) { o.Text("TI$"); o.Token(V2.EQL, "="); Rhs.Emit(o); }
 }
 
 internal sealed class SFor : Stmt
@@ -52,16 +52,16 @@ internal sealed class SFor : Stmt
     public Expr? Step;
     public override void Emit(BasOut o)
     {
-        o.Token(0x81, "FOR"); o.Space(); o.Text(Var); o.Token(0xB2, "="); Init.Emit(o);
-        o.Space(); o.Token(0xA4, "TO"); o.Space(); Limit.Emit(o);
-        if (Step is not null) { o.Space(); o.Token(0xA9, "STEP"); o.Space(); Step.Emit(o); }
+        o.Token(V2.FOR, "FOR"); o.Space(); o.Text(Var); o.Token(V2.EQL, "="); Init.Emit(o);
+        o.Space(); o.Token(V2.TO, "TO"); o.Space(); Limit.Emit(o);
+        if (Step is not null) { o.Space(); o.Token(V2.STEP, "STEP"); o.Space(); Step.Emit(o); }
     }
 }
 
 internal sealed class SNext : Stmt
 {
     public string? Var;
-    public override void Emit(BasOut o) { o.Token(0x82, "NEXT"); if (Var is not null) { o.Space(); o.Text(Var); } }
+    public override void Emit(BasOut o) { o.Token(V2.NEXT, "NEXT"); if (Var is not null) { o.Space(); o.Text(Var); } }
 }
 
 /// <summary>Keyword followed by a line reference (GOTO, GOSUB, ...).</summary>
@@ -80,7 +80,7 @@ internal sealed class SIfGoto : Stmt
 {
     public Expr Cond = default!;
     public int Addr;
-    public override void Emit(BasOut o) { o.Token(0x8B, "IF"); o.Space(); Cond.Emit(o); o.Space(); o.Token(0xA7, "THEN"); o.Space(); o.LineRef(Addr); }
+    public override void Emit(BasOut o) { o.Token(V2.IF, "IF"); o.Space(); Cond.Emit(o); o.Space(); o.Token(V2.THEN, "THEN"); o.Space(); o.LineRef(Addr); }
 }
 
 internal sealed class SIfNot : Stmt
@@ -95,14 +95,14 @@ internal sealed class SIfNot : Stmt
     /// <summary>
     /// No target is printed; TargetAddr marks where the guarded statements end.
     /// </summary>
-    public override void Emit(BasOut o) { o.Token(0x8B, "IF"); o.Space(); Cond.Emit(o); o.Space(); o.Token(0xA7, "THEN"); }
+    public override void Emit(BasOut o) { o.Token(V2.IF, "IF"); o.Space(); Cond.Emit(o); o.Space(); o.Token(V2.THEN, "THEN"); }
 }
 
 /// <summary>IF cond THEN RETURN</summary>
 internal sealed class SIfRet : Stmt
 {
     public Expr Cond = default!;
-    public override void Emit(BasOut o) { o.Token(0x8B, "IF"); o.Space(); Cond.Emit(o); o.Space(); o.Token(0xA7, "THEN"); o.Space(); o.Token(0x8E, "RETURN"); }
+    public override void Emit(BasOut o) { o.Token(V2.IF, "IF"); o.Space(); Cond.Emit(o); o.Space(); o.Token(V2.THEN, "THEN"); o.Space(); o.Token(V2.RETURN, "RETURN"); }
 }
 
 internal sealed class SOn : Stmt
@@ -113,7 +113,7 @@ internal sealed class SOn : Stmt
     public override void Emit(BasOut o)
     {
         // Selector first, then GOSUB or GOTO, then the targets comma-separated with no spaces.
-        o.Token(0x91, "ON"); o.Space(); Sel.Emit(o); o.Space(); if (Gosub) o.Token(0x8D, "GOSUB"); else o.Token(0x89, "GOTO"); o.Space();
+        o.Token(V2.ON, "ON"); o.Space(); Sel.Emit(o); o.Space(); if (Gosub) o.Token(V2.GOSUB, "GOSUB"); else o.Token(V2.GOTO, "GOTO"); o.Space();
         for (int k = 0; k < Addrs.Length; k++) { if (k > 0) o.Text(","); o.LineRef(Addrs[k]); }
     }
 }
@@ -129,8 +129,8 @@ internal sealed class SPrint : Stmt
     {
         // Channel must be set whenever IsPrintN is true; the comma after it is written only when
         // Channelled is set.
-        if (IsPrintN) { o.Token(0x98, "PRINT#"); o.Space(); Channel!.Emit(o); if (Channelled) o.Text(","); }
-        else { o.Token(0x99, "PRINT"); if (Parts.Count > 0) o.Space(); }
+        if (IsPrintN) { o.Token(V2.PRINTN, "PRINT#"); o.Space(); Channel!.Emit(o); if (Channelled) o.Text(","); }
+        else { o.Token(V2.PRINT, "PRINT"); if (Parts.Count > 0) o.Space(); }
         foreach (var (kind, e, disp) in Parts)
         {
             switch (kind)
@@ -141,8 +141,8 @@ internal sealed class SPrint : Stmt
                 case PrintKind.Sep: o.Text(disp!); break;
                 // TAB( and SPC( are single tokens that include the opening parenthesis, so only
                 // the closing one is added.
-                case PrintKind.Tab: o.Token(0xA3, "TAB("); e!.Emit(o); o.Text(")"); break;
-                case PrintKind.Spc: o.Token(0xA6, "SPC("); e!.Emit(o); o.Text(")"); break;
+                case PrintKind.Tab: o.Token(V2.TAB, "TAB("); e!.Emit(o); o.Text(")"); break;
+                case PrintKind.Spc: o.Token(V2.SPC, "SPC("); e!.Emit(o); o.Text(")"); break;
             }
         }
     }
@@ -167,14 +167,14 @@ internal sealed class SPoke : Stmt
 internal sealed class SSys : Stmt
 {
     public Expr A = default!;
-    public override void Emit(BasOut o) { o.Token(0x9E, "SYS"); o.Space(); A.Emit(o); }
+    public override void Emit(BasOut o) { o.Token(V2.SYS, "SYS"); o.Space(); A.Emit(o); }
 }
 
 /// <summary>READ target</summary>
 internal sealed class SRead : Stmt
 {
     public Expr Target = default!;   // scalar var or subscripted element
-    public override void Emit(BasOut o) { o.Token(0x87, "READ"); o.Space(); Target.Emit(o); }
+    public override void Emit(BasOut o) { o.Token(V2.READ, "READ"); o.Space(); Target.Emit(o); }
 }
 
 internal sealed class SInput : Stmt
@@ -186,8 +186,8 @@ internal sealed class SInput : Stmt
     {
         // INPUT# always writes a comma after the channel, and Channel must be set when IsInputN is
         // true.
-        if (IsInputN) { o.Token(0x84, "INPUT#"); o.Space(); Channel!.Emit(o); o.Text(","); }
-        else { o.Token(0x85, "INPUT"); o.Space(); }
+        if (IsInputN) { o.Token(V2.INPUTN, "INPUT#"); o.Space(); Channel!.Emit(o); o.Text(","); }
+        else { o.Token(V2.INPUT, "INPUT"); o.Space(); }
         for (int k = 0; k < Targets.Count; k++) { if (k > 0) o.Text(","); Targets[k].Emit(o); }
     }
 }
@@ -198,7 +198,7 @@ internal sealed class SGet : Stmt
     public Expr? Channel;
     public override void Emit(BasOut o)
     {
-        o.Token(0xA1, "GET");
+        o.Token(V2.GET, "GET");
         o.Space();
         // A channel turns this into GET#; without one it is a plain GET.
         if (Channel is not null) { o.Text("#"); Channel.Emit(o); o.Text(","); }
@@ -225,7 +225,7 @@ internal sealed class SDim : Stmt
     public List<Expr> Sizes = default!;
     public override void Emit(BasOut o)
     {
-        o.Token(0x86, "DIM"); o.Space(); o.Text(Name);
+        o.Token(V2.DIM, "DIM"); o.Space(); o.Text(Name);
         o.Text("(");
         for (int k = 0; k < Sizes.Count; k++) { if (k > 0) o.Text(","); Sizes[k].Emit(o); }
         o.Text(")");
@@ -240,8 +240,8 @@ internal sealed class SDefFn : Stmt
     public override void Emit(BasOut o)
     {
         // DEF and FN are separate tokens; the letters follow FN directly with no space.
-        o.Token(0x96, "DEF"); o.Space(); o.Token(0xA5, "FN"); o.Text(Letters);
-        o.Text("("); o.Text(Param); o.Text(")"); o.Token(0xB2, "="); Body.Emit(o);
+        o.Token(V2.DEF, "DEF"); o.Space(); o.Token(V2.FN, "FN"); o.Text(Letters);
+        o.Text("("); o.Text(Param); o.Text(")"); o.Token(V2.EQL, "="); Body.Emit(o);
     }
 }
 
@@ -265,7 +265,7 @@ internal sealed class SData : Stmt
     public List<byte[]> Items = default!;  // each item = raw bytes (printer quotes-if-needed itself)
     public override void Emit(BasOut o)
     {
-        o.Token(0x83, "DATA"); o.Space();
+        o.Token(V2.DATA, "DATA"); o.Space();
         for (int k = 0; k < Items.Count; k++)
         {
             if (k > 0) o.Text(",");

@@ -44,11 +44,11 @@ internal sealed class Structurer
     {
         int lo = 0;
         // Skipping the leading CLR keeps it out of the listing, since it is implicit on RUN.
-        if (_code.Count > 0 && _code[0].Op == 0x15) lo = 1;   // leading lone CLR is skipped
+        if (_code.Count > 0 && _code[0].Op == BL.CLR) lo = 1;   // leading lone CLR is skipped
         int hi = _code.Count, vartop = _img.VartabStart;
         // When the trailing END is dropped, its address becomes the end boundary so a jump to it
         // can still get a line of its own in Layout.
-        if (hi > lo && _code[hi - 1].Op == 0x4f) { hi -= 1; vartop = _code[hi].Addr; }   // trailing END → vartab tail
+        if (hi > lo && _code[hi - 1].Op == BL.END) { hi -= 1; vartop = _code[hi].Addr; }   // trailing END → vartab tail
         // With no instructions left, the first statement starts at the end boundary.
         _nextStart = lo < hi ? _code[lo].Addr : vartop;
         for (int i = lo; i < hi; i++) Process(_code, ref i, hi);
@@ -68,8 +68,8 @@ internal sealed class Structurer
         byte op = ins.Op;
         // Print-item ops continue the open PRINT; every other statement op closes it first, so the
         // PRINT gets the start address of its own first item.
-        bool anchored = op is 0x3b or 0x3c or 0x3d or 0x3e or 0x3f or 0x40 or 0x41   // PRTAB10/PRTOS/PRTOSTAB10/PRTOSCR/PRCR/SPC/TAB
-                         or 0x43 or 0x44 or 0x45;                                   // PRNTOSCR/PRNCR/PRNTOS
+        bool anchored = op is BL.PRTAB10 or BL.PRTOS or BL.PRTOSTAB10 or BL.PRTOSCR or BL.PRCR or BL.SPC or BL.TAB
+                         or BL.PRNTOSCR or BL.PRNCR or BL.PRNTOS;
         if (!anchored && _print != null) FlushPrint(ins.Addr);     // any non-print statement ends a PRINT line
 
         if (ins.Kind == OperandKind.ScalarStore)
@@ -86,43 +86,43 @@ internal sealed class Structurer
         else switch (op)
         {
             // ---- print family ----
-            case 0x3c: PrintItem(PrintKind.Expr, Pop(), ";"); break;
-            case 0x3d: PrintItem(PrintKind.Expr, Pop(), ","); break;
-            case 0x3b: PrintItem(PrintKind.Sep, null, ","); break;
-            case 0x41: PrintItem(PrintKind.Tab, Pop(), null); break;
-            case 0x40: PrintItem(PrintKind.Spc, Pop(), null); break;
-            case 0x3e: PrintItem(PrintKind.Expr, Pop(), null); FlushPrint(ins.End); break;   // PRTOSCR
-            case 0x3f: EnsurePrint(); FlushPrint(ins.End); break;                            // PRCR
-            case 0x43: PrintItem(PrintKind.Expr, Pop(), null); FlushPrint(ins.End); break;   // PRNTOSCR
-            case 0x45: FlushPrint(ins.End); break;                                           // PRNTOS
+            case BL.PRTOS: PrintItem(PrintKind.Expr, Pop(), ";"); break;
+            case BL.PRTOSTAB10: PrintItem(PrintKind.Expr, Pop(), ","); break;
+            case BL.PRTAB10: PrintItem(PrintKind.Sep, null, ","); break;
+            case BL.TAB: PrintItem(PrintKind.Tab, Pop(), null); break;
+            case BL.SPC: PrintItem(PrintKind.Spc, Pop(), null); break;
+            case BL.PRTOSCR: PrintItem(PrintKind.Expr, Pop(), null); FlushPrint(ins.End); break;
+            case BL.PRCR: EnsurePrint(); FlushPrint(ins.End); break;
+            case BL.PRNTOSCR: PrintItem(PrintKind.Expr, Pop(), null); FlushPrint(ins.End); break;
+            case BL.PRNTOS: FlushPrint(ins.End); break;
             // With no open PRINT, a bare PRNCR pops its channel here and builds a channel-only
             // PRINT#.
-            case 0x44: _print ??= new SPrint { Start = _nextStart, IsPrintN = true, Channel = Pop(), Channelled = false }; FlushPrint(ins.End); break; // PRNCR
+            case BL.PRNCR: _print ??= new SPrint { Start = _nextStart, IsPrintN = true, Channel = Pop(), Channelled = false }; FlushPrint(ins.End); break;
             // ---- control flow / statements ----
-            case 0x56: AddSimpleStmt(ins, new STiAssign { Rhs = Pop() }); break;     // TI$=expr
+            case BL.TOTIs: AddSimpleStmt(ins, new STiAssign { Rhs = Pop() }); break;     // TI$=expr
             // FOR expects the loop variable already assigned its start value by the preceding
             // statement; that assignment is removed and its start address reused so a jump to it
             // lands on the FOR line.
-            case 0x11: { var to = Pop(); var from = Pop(); var init = TakeLastAssign(); AddForStmt(ins, init, VarNameOf(to), init.Rhs, from, null); break; }
+            case BL.FOR: { var to = Pop(); var from = Pop(); var init = TakeLastAssign(); AddForStmt(ins, init, VarNameOf(to), init.Rhs, from, null); break; }
             // The popped value for 'step' sits where 'to' does in 0x11; the variable is named from
             // it, so push order must match.
-            case 0x12: { var step = Pop(); var to = Pop(); var from = Pop(); var init = TakeLastAssign(); AddForStmt(ins, init, VarNameOf(step), init.Rhs, from, to); break; }
-            case 0x13: AddSimpleStmt(ins, new SNext { Var = null }); break;          // bare NEXT
-            case 0x14: AddSimpleStmt(ins, new SNext { Var = VarNameOf(Pop()) }); break;
-            case 0x19: AddSimpleStmt(ins, new SJump { Kw = 0x89, Disp = "GOTO", Addr = ins.TargetAddr!.Value }); break;
-            case 0x1a: AddSimpleStmt(ins, new SJump { Kw = 0x8d, Disp = "GOSUB", Addr = ins.TargetAddr!.Value }); break;
-            case 0x52: AddSimpleStmt(ins, new SIfGoto { Cond = Pop(), Addr = ins.TargetAddr!.Value }); break;
-            case 0x1f: AddSimpleStmt(ins, new SIfNot { Cond = Pop(), TargetAddr = ins.TargetAddr!.Value }); break;
-            case 0x58: AddSimpleStmt(ins, new SIfRet { Cond = Pop() }); break;
-            case 0x1b: AddSimpleStmt(ins, new SOn { Sel = Pop(), Addrs = ins.TargetAddrs!, Gosub = false }); break;
-            case 0x1c: AddSimpleStmt(ins, new SOn { Sel = Pop(), Addrs = ins.TargetAddrs!, Gosub = true }); break;
-            case 0x10: { var d = new SDim { Name = ArrName(ins.ArrId!.Value), Sizes = PopN(ins.NDims ?? 1) }; AddSimpleStmt(ins, d); break; }
-            case 0x37:   // DEFFN: the body expression lies between 0x37 and the closing 0x39
+            case BL.FORSTEP: { var step = Pop(); var to = Pop(); var from = Pop(); var init = TakeLastAssign(); AddForStmt(ins, init, VarNameOf(step), init.Rhs, from, to); break; }
+            case BL.NEXT: AddSimpleStmt(ins, new SNext { Var = null }); break;          // bare NEXT
+            case BL.NEXTVAR: AddSimpleStmt(ins, new SNext { Var = VarNameOf(Pop()) }); break;
+            case BL.GOTO: AddSimpleStmt(ins, new SJump { Kw = V2.GOTO, Disp = "GOTO", Addr = ins.TargetAddr!.Value }); break;
+            case BL.GOSUB: AddSimpleStmt(ins, new SJump { Kw = V2.GOSUB, Disp = "GOSUB", Addr = ins.TargetAddr!.Value }); break;
+            case BL.IFGOTO: AddSimpleStmt(ins, new SIfGoto { Cond = Pop(), Addr = ins.TargetAddr!.Value }); break;
+            case BL.IFNOT: AddSimpleStmt(ins, new SIfNot { Cond = Pop(), TargetAddr = ins.TargetAddr!.Value }); break;
+            case BL.IFRET: AddSimpleStmt(ins, new SIfRet { Cond = Pop() }); break;
+            case BL.ONGOTO: AddSimpleStmt(ins, new SOn { Sel = Pop(), Addrs = ins.TargetAddrs!, Gosub = false }); break;
+            case BL.ONGOSUB: AddSimpleStmt(ins, new SOn { Sel = Pop(), Addrs = ins.TargetAddrs!, Gosub = true }); break;
+            case BL.DIM: AddSimpleStmt(ins, new SDim { Name = ArrName(ins.ArrId!.Value), Sizes = PopN(ins.NDims ?? 1) }); break;
+            case BL.DEFFN:   // the body expression lies between DEFFN and the closing DEFFNEND
             {
                 // Function ids are spaced 7 apart starting at 2; for example id 16 gives index
                 // (16-2)/7 = 2, which selects the name in the variable table.
                 int nFn = (ins.FuncId!.Value - 2) / 7; string letters = FnLetters(ins.FuncId.Value);
-                var body = ParseExprUntil(list, ref i, end, 0x39);
+                var body = ParseExprUntil(list, ref i, end, BL.DEFFNEND);
                 // The parameter name is the variable after the function's own slot; failing that,
                 // the first variable in the body, then variable 0, then "X".
                 string param = nFn + 1 < _img.VarNames.Length ? VarName(nFn + 1) : FindBodyVar(body) ?? (_img.VarNames.Length > 0 ? VarName(0) : "X");
@@ -132,37 +132,37 @@ internal sealed class Structurer
                 break;
             }
             // ---- memory/IO ----
-            case 0x17: { var val = Pop(); var a = Pop(); AddSimpleStmt(ins, new SPoke { Kw = 0x97, Disp = "POKE", A = val, B = a }); break; }
-            case 0x4c: { var b2 = Pop(); var a = Pop(); AddSimpleStmt(ins, new SPoke { Kw = 0x92, Disp = "WAIT", A = b2, B = a }); break; }
+            case BL.POKE: { var addr = Pop(); var value = Pop(); AddSimpleStmt(ins, new SPoke { Kw = V2.POKE, Disp = "POKE", A = addr, B = value }); break; }
+            case BL.WAIT: { var addr = Pop(); var mask = Pop(); AddSimpleStmt(ins, new SPoke { Kw = V2.WAIT, Disp = "WAIT", A = addr, B = mask }); break; }
             // A COLON right after SYS is absorbed so the next statement starts after it.
-            case 0x18: { var a = Pop(); Stmt s3 = new SSys { A = a }; if (i + 1 < end && list[i + 1].Op == 0x3a) i += 1; AddSimpleStmt(list[i], s3); break; }
-            case 0x3a: _nextStart = ins.End; break;       // lone COLON: keep the statement start aligned
-            case 0x4a: case 0x4b: AddSimpleStmt(ins, new SRead { Target = Pop() }); break;
-            case 0x61: AddSimpleStmt(ins, new SCmd { Kw = 0xa0, Disp = "CLOSE", E = Pop() }); break;
+            case BL.SYS: if (i + 1 < end && list[i + 1].Op == BL.SYSEND) i += 1; AddSimpleStmt(list[i], new SSys { A = Pop() }); break;
+            case BL.SYSEND: _nextStart = ins.End; break;       // lone COLON: keep the statement start aligned
+            case BL.READSTR: case BL.READNUM: AddSimpleStmt(ins, new SRead { Target = Pop() }); break;
+            case BL.CLOSE: AddSimpleStmt(ins, new SCmd { Kw = V2.CLOSE, Disp = "CLOSE", E = Pop() }); break;
             // A 0x42 that opens PRINT# keeps its channel in the PRINT statement and leaves it open
             // for the following items.
-            case 0x42: if (IsPrintNAhead(list, i, end)) { _print = new SPrint { Start = _nextStart, IsPrintN = true, Channel = Pop(), Channelled = true }; break; }
-                       AddSimpleStmt(ins, new SCmd { Kw = 0x9d, Disp = "CMD", E = Pop() }); break;
-            case 0x60: AddSimpleStmt(ins, new SOpenLike { Kw = 0x9f, Disp = "OPEN", Params = PopFwd(ins.Count ?? 0) }); break;
-            case 0x5d: AddSimpleStmt(ins, new SOpenLike { Kw = 0x93, Disp = "LOAD", Params = PopFwd(ins.Count ?? 0) }); break;
-            case 0x5e: AddSimpleStmt(ins, new SOpenLike { Kw = 0x94, Disp = "SAVE", Params = PopFwd(ins.Count ?? 0) }); break;
-            case 0x5f: AddSimpleStmt(ins, new SOpenLike { Kw = 0x95, Disp = "VERIFY", Params = PopFwd(ins.Count ?? 0) }); break;
+            case BL.CMD: if (IsPrintNAhead(list, i, end)) { _print = new SPrint { Start = _nextStart, IsPrintN = true, Channel = Pop(), Channelled = true }; break; }
+                       AddSimpleStmt(ins, new SCmd { Kw = V2.CMD, Disp = "CMD", E = Pop() }); break;
+            case BL.OPEN: AddSimpleStmt(ins, new SOpenLike { Kw = V2.OPEN, Disp = "OPEN", Params = PopFwd(ins.Count ?? 0) }); break;
+            case BL.LOAD: AddSimpleStmt(ins, new SOpenLike { Kw = V2.LOAD, Disp = "LOAD", Params = PopFwd(ins.Count ?? 0) }); break;
+            case BL.SAVE: AddSimpleStmt(ins, new SOpenLike { Kw = V2.SAVE, Disp = "SAVE", Params = PopFwd(ins.Count ?? 0) }); break;
+            case BL.VERIFY: AddSimpleStmt(ins, new SOpenLike { Kw = V2.VERIFY, Disp = "VERIFY", Params = PopFwd(ins.Count ?? 0) }); break;
             // ---- file I/O GET/INPUT# ----
-            case 0x48: _pendingChannel = Pop(); break;                     // CMDIN
+            case BL.CMDIN: _pendingChannel = Pop(); break;
             case 0x50: _input = new SInput { Start = _nextStart, Targets = new List<Expr>() }; break;   // INPUT
             case 0x55: case 0x57:  // target inside an INPUT list
                 EnsureInput(); _input!.Targets.Add(Pop()); break;
             case 0x51: case 0x53:  // last target of an INPUT list: closes the statement
                 // Only this op adds the INPUT statement; 0x55/0x57 only add targets to it.
                 EnsureInput(); _input!.Targets.Add(Pop()); _stmts.Add(_input); _nextStart = ins.End; _input = null; break;
-            case 0x46: { var tgt = Pop(); var ch = _pendingChannel; _pendingChannel = null; AddSimpleStmt(ins, new SGet { Target = tgt, Channel = ch }); break; }  // non-INPUT GET
+            case BL.GET: { var tgt = Pop(); var ch = _pendingChannel; _pendingChannel = null; AddSimpleStmt(ins, new SGet { Target = tgt, Channel = ch }); break; }  // non-INPUT GET
             // ---- no-operand statements ----
-            case 0x15: AddSimpleStmt(ins, new SSimple { Kw = 0x9c, Text = "CLR" }); break;
-            case 0x1e: AddSimpleStmt(ins, new SSimple { Kw = 0x8c, Text = "RESTORE" }); break;
-            case 0x1d: AddSimpleStmt(ins, new SSimple { Kw = 0x8e, Text = "RETURN" }); break;
-            case 0x49: AddSimpleStmt(ins, new SSimple { Kw = 0x90, Text = "STOP" }); break;
-            case 0x4f: AddSimpleStmt(ins, new SSimple { Kw = 0x80, Text = "END" }); break;
-            case 0x4e: AddSimpleStmt(ins, new SSimple { Kw = 0xa2, Text = "NEW" }); break;
+            case BL.CLR: AddSimpleStmt(ins, new SSimple { Kw = V2.CLR, Text = "CLR" }); break;
+            case BL.RESTORE: AddSimpleStmt(ins, new SSimple { Kw = V2.RESTORE, Text = "RESTORE" }); break;
+            case BL.RETURN: AddSimpleStmt(ins, new SSimple { Kw = V2.RETURN, Text = "RETURN" }); break;
+            case BL.STOP: AddSimpleStmt(ins, new SSimple { Kw = V2.STOP, Text = "STOP" }); break;
+            case BL.END: AddSimpleStmt(ins, new SSimple { Kw = V2.END, Text = "END" }); break;
+            case BL.NEW: AddSimpleStmt(ins, new SSimple { Kw = V2.NEW, Text = "NEW" }); break;
             // Failing on an unknown op stops it from leaving the value stack out of step.
             default: throw new BlitzDecompileException($"unhandled opcode ${op:X2} at ${ins.Addr:X4} ({ins.Mnemonic}) — program may contain raw 6502 or be self-modifying; try the disassembly (/Fdis)");
         }
@@ -181,21 +181,19 @@ internal sealed class Structurer
             case OperandKind.Call: _st.Push(new CallExpr { Letters = FnLetters(ins.FuncId!.Value), Arg = Pop() }); return true;
             // The output token is the opcode plus 0x94; for example SGN 0x20 becomes 0xb4.
             case OperandKind.Func:   // each function lifts to its v2 token equivalent
-                int ar = Arity(ins.Op);
-                var fargs = PopN(ar);
-                _st.Push(new FuncExpr { V2Token = (byte)(ins.Op + 0x94), Name = ins.Mnemonic, Args = fargs });
+                _st.Push(new FuncExpr { V2Token = (byte)(ins.Op + 0x94), Name = ins.Mnemonic, Args = PopN(Arity(ins.Op)) });
                 return true;
             case OperandKind.Operator:
-                if (ins.Op is 0x0e or 0x0f) _st.Push(new UnaryExpr { Op = ins.Op, X = Pop() });   // negate or NOT
+                if (ins.Op is BL.UMINUS or BL.NOT) _st.Push(new UnaryExpr { Op = ins.Op, X = Pop() });   // negate or NOT
                 else { var r = Pop(); var l = Pop(); _st.Push(new BinExpr { Op = ins.Op, L = l, R = r }); }
                 return true;
             default:
                 switch (ins.Op)
                 {
-                    case 0xaa: _st.Push(new AtomTokenExpr { Token = 0xff, Text = "{PI}" }); return true;  // v2 token 0xff
-                    case 0xac: _st.Push(new AtomTokenExpr { Text = "TI" }); return true;
-                    case 0xab: _st.Push(new AtomTokenExpr { Text = "ST" }); return true;
-                    case 0xaf: _st.Push(new AtomTokenExpr { Text = "TI$" }); return true;
+                    case BL.PI: _st.Push(new AtomTokenExpr { Token = V2.PI, Text = "{PI}" }); return true;
+                    case BL.TI: _st.Push(new AtomTokenExpr { Text = "TI" }); return true;
+                    case BL.ST: _st.Push(new AtomTokenExpr { Text = "ST" }); return true;
+                    case BL.TISTR: _st.Push(new AtomTokenExpr { Text = "TI$" }); return true;
                 }
                 // Returning false sends the instruction on to the statement handling.
                 return false;
@@ -248,7 +246,7 @@ internal sealed class Structurer
     private static bool IsExprOp(PcodeInstr ins) =>
         ins.Kind is OperandKind.IntConst or OperandKind.FloatConst or OperandKind.StrConst or OperandKind.ScalarValue or OperandKind.ScalarAddr
            or OperandKind.ArrayRef or OperandKind.Func or OperandKind.Operator or OperandKind.Call
-        || ins.Op is 0xaa or 0xac or 0xab or 0xaf;   // PI / TI / ST / TI$ atom tokens
+        || ins.Op is BL.PI or BL.TI or BL.ST or BL.TISTR;   // PI / TI / ST / TI$ atom tokens
 
     /// <summary>Look-ahead deciding whether a 0x42 opens a PRINT# statement rather than a CMD: scanning past the
     /// expression and print-item instructions, the next other instruction decides — a 0x44 directly after an
@@ -259,11 +257,11 @@ internal sealed class Structurer
         {
             var x = list[k];
             if (IsExprOp(x)) continue;                    // still lexing the channel expression
-            if (x.Op is 0x3b or 0x3c or 0x3d or 0x40 or 0x41) continue;  // ; , SPC TAB
+            if (x.Op is BL.PRTAB10 or BL.PRTOS or BL.PRTOSTAB10 or BL.SPC or BL.TAB) continue;  // ; , SPC TAB
             // A 0x44 right after an expression means the channel expression stood alone, which is
             // read as CMD.
-            if (x.Op == 0x44 && k > i + 1 && IsExprOp(list[k - 1])) return false;
-            return x.Op is 0x43 or 0x44 or 0x45;          // PRNTOSCR/PRNCR/PRNTOS
+            if (x.Op == BL.PRNCR && k > i + 1 && IsExprOp(list[k - 1])) return false;
+            return x.Op is BL.PRNTOSCR or BL.PRNCR or BL.PRNTOS;
         }
         return false;
     }
@@ -291,7 +289,7 @@ internal sealed class Structurer
     /// <summary>Function name letters, without a leading "FN".</summary>
     private string FnLetters(int id) { int n = (id - 2) / 7; string nm = n >= 0 && n < _img.VarNames.Length ? BlitzDecompiler.DecodeName(_img.VarNames[n]) : ""; return nm.StartsWith("FN") ? nm[2..] : nm; }
     private static string? FindBodyVar(Expr e) => e switch { VarExpr v => v.Name, BinExpr b => FindBodyVar(b.L) ?? FindBodyVar(b.R), UnaryExpr u => FindBodyVar(u.X), FuncExpr f => f.Args.Select(FindBodyVar).FirstOrDefault(x => x is not null), CallExpr c => FindBodyVar(c.Arg), ArrExpr a => a.Indices.Select(FindBodyVar).FirstOrDefault(x => x is not null), _ => null };
-    private static int Arity(byte op) => op is 0x34 or 0x35 ? 2 : op == 0x36 ? 3 : 1;   // LEFT$/RIGHT$ = 2 params, MID$ = 3 params
+    private static int Arity(byte op) => op is BL.LEFTs or BL.RIGHTs ? 2 : op == BL.MIDs ? 3 : 1;   // LEFT$/RIGHT$ = 2 params, MID$ = 3 params
 
     private Expr Pop() => _st.Count > 0 ? _st.Pop() : throw new BlitzDecompileException("value-stack underflow — malformed or non-Blitz p-code");
     /// <summary>
@@ -313,17 +311,17 @@ internal sealed class Structurer
         var groups = new List<(int? StartAddr, List<Stmt> Stmts)>();
         // After an IF the rest of the line runs only on the true branch, so the 250-character
         // limit no longer splits the line.
-        int len = 0; bool afterMultiEligible = false;
+        int len = 0; bool afterIf = false;
         foreach (var s in _stmts)
         {
             int est = EstimateLen(s);
             bool newLine = groups.Count == 0 || targets.Contains(s.Start);
             // 250 leaves room for the 255-byte line limit of the tokenized listing.
-            bool overflow = groups.Count > 0 && !afterMultiEligible && len + 1 + est > 250;
-            if (newLine || overflow) { groups.Add((s.Start, new())); len = 0; afterMultiEligible = false; }
+            bool overflow = groups.Count > 0 && !afterIf && len + 1 + est > 250;
+            if (newLine || overflow) { groups.Add((s.Start, new())); len = 0; afterIf = false; }
             groups[^1].Stmts.Add(s);
             len += est + 1;   // statement + the ':' separator that packs the next one onto this line
-            if (s is SIfNot) afterMultiEligible = true;
+            if (s is SIfNot) afterIf = true;
         }
         foreach (var d in BuildDataStmts()) groups.Add((null, new List<Stmt> { d }));
         // Here vartop is the END address, or the vartab start when there was no trailing END.
@@ -403,14 +401,14 @@ internal sealed class Structurer
         // Wrap into DATA statements; each DATA statement is its own line.
         var stmts = new List<Stmt>();
         // 5 covers the DATA keyword and its separator; a line is closed before it passes 240.
-        var cur = new List<byte[]>(); int len2 = 5;
+        var cur = new List<byte[]>(); int lineLen = 5;
         foreach (var v in strs)
         {
             // One byte per string goes to the comma separator, plus two for quotes when they are
             // needed.
             int cost = v.Length + 1 + (Petscii.DataNeedsQuotes(v) ? 2 : 0);
-            if (cur.Count > 0 && len2 + cost > 240) { stmts.Add(new SData { Items = cur }); cur = new(); len2 = 5; }
-            cur.Add(v); len2 += cost;
+            if (cur.Count > 0 && lineLen + cost > 240) { stmts.Add(new SData { Items = cur }); cur = new(); lineLen = 5; }
+            cur.Add(v); lineLen += cost;
         }
         if (cur.Count > 0) stmts.Add(new SData { Items = cur });
         return stmts;
