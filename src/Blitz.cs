@@ -343,7 +343,7 @@ public sealed partial class Blitz
 					Comma = true;
 					break;
 
-				case (byte)Blitz.TOK_TAB:
+				case Blitz.TOK_TAB:
 					if (n != 0) this.GenByte(Blitz.OP_PRINTSTRNULL);
 					n = 0;
 					this.NumExpression();
@@ -351,7 +351,7 @@ public sealed partial class Blitz
 					this.SynChk((byte)')');
 					break;
 
-				case (byte)Blitz.TOK_SPC:
+				case Blitz.TOK_SPC:
 					if (n != 0) this.GenByte(Blitz.OP_PRINTSTRNULL);
 					n = 0;
 					this.NumExpression();
@@ -1144,7 +1144,7 @@ public sealed partial class Blitz
 
 		// The line address is recorded before any code is generated, so a jump lands on the first
 		// byte of the line's code.
-		this.AddLine(LineNum, (ushort)this.GenGetIndex(), true);
+		this.AddLine(LineNum, this.GenGetIndex(), true);
 		byte c;
 		do
 		{
@@ -1227,7 +1227,7 @@ public sealed partial class Blitz
 		{
 			if (name.EndsWith("rtlib.bin", StringComparison.Ordinal))
 			{
-				using Stream? s = asm.GetManifestResourceStream(name)!;
+				using Stream s = asm.GetManifestResourceStream(name)!;
 				using MemoryStream ms = new();
 				s.CopyTo(ms);
 				return ms.ToArray();
