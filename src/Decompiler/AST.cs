@@ -24,7 +24,7 @@ internal abstract class Expr
     }
 }
 
-/// <summary>Array element or function call with all arguments visible.</summary>
+/// <summary>Array element: the name and its indices.</summary>
 internal sealed class ArrExpr : Expr
 {
     public override bool IsAtom => true;

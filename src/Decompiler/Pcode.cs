@@ -69,7 +69,6 @@ internal sealed class PcodeDecoder
             ins.Kind = OperandKind.IntConst; ins.IntVal = op - 0xB0; ins.Mnemonic = "PUSHC";
             return ins;
         }
-        // Must precede the 0xE8..0xEF test only for ordering clarity; ranges do not overlap.
         if (op >= 0xF0)
         {
             // Short constants continue here: 0xB0..0xBF give 0..15 and 0xF0..0xFF give 16..31,

@@ -18,7 +18,7 @@ internal sealed class Structurer
     /// <summary>
     /// Array-init instructions feed only the array map; only _code is lifted into statements.
     /// </summary>
-    private readonly List<PcodeInstr> _code, _arrayInit;
+    private readonly List<PcodeInstr> _code;
     private readonly ArrayMap _arr;
     private readonly HashSet<int> _targets;   // addresses that jumps land on
     private readonly Stack<Expr> _st = new();
@@ -33,7 +33,7 @@ internal sealed class Structurer
 
     public Structurer(BlitzImage img, List<PcodeInstr> code, List<PcodeInstr> arrayInit)
     {
-        _img = img; _code = code; _arrayInit = arrayInit;
+        _img = img; _code = code;
         // The init list is scanned together with the main code so array names and dimension counts
         // are known for every array id used.
         _arr = new ArrayMap(arrayInit.Concat(code));
