@@ -303,8 +303,6 @@ internal sealed class Structurer
     private DecompiledProgram Layout(int endAddr)
     {
         // Control-flow targets must start a line.
-        var targets = new HashSet<int>();
-        foreach (var s in _stmts) foreach (int t in JumpTargets(s)) targets.Add(t);
 
         // pack statements into lines of at most 250 chars; a jump target always opens a new line, and a line
         // holding an IF is never split for length.
@@ -315,7 +313,7 @@ internal sealed class Structurer
         foreach (var s in _stmts)
         {
             int est = EstimateLen(s);
-            bool newLine = groups.Count == 0 || targets.Contains(s.Start);
+            bool newLine = groups.Count == 0 || _targets.Contains(s.Start);
             // 250 leaves room for the 255-byte line limit of the tokenized listing.
             bool overflow = groups.Count > 0 && !afterIf && len + 1 + est > 250;
             if (newLine || overflow) { groups.Add((s.Start, new())); len = 0; afterIf = false; }
@@ -325,7 +323,7 @@ internal sealed class Structurer
         }
         foreach (var d in BuildDataStmts()) groups.Add((null, new List<Stmt> { d }));
         // Here vartop is the END address, or the vartab start when there was no trailing END.
-        if (targets.Contains(endAddr)) groups.Add((endAddr, new()));   // a branch may target the (dropped) trailing END
+        if (_targets.Contains(endAddr)) groups.Add((endAddr, new()));   // a branch may target the (dropped) trailing END
 
         // line numbers: step 10 unless the program is too large, then step 1
         int n = groups.Count;
@@ -376,12 +374,6 @@ internal sealed class Structurer
     /// much as any real line number.
     /// </summary>
     private static int EstimateLen(Stmt s) { var b = new BasOut(); s.Emit(b); return b.Render(_ => 99999).Item1.Length + b.TextExtra; }
-
-    private static IEnumerable<int> JumpTargets(Stmt s)
-    {
-        if (s is SJump j) yield return j.Addr; else if (s is SIfGoto g) yield return g.Addr;
-        else if (s is SOn o) foreach (int a in o.Addrs) yield return a; else if (s is SIfNot f) yield return f.TargetAddr;
-    }
 
     // ------------------------------- DATA -----------------------------------
 
