@@ -56,17 +56,16 @@ internal static class BlitzDecompiler
 
     private static string Operand(BlitzImage img, ArrayMap arr, PcodeInstr ins)
     {
-        string Var(int id) => id >= 0 && id < img.VarNames.Length ? DecodeName(img.VarNames[id]) : $"V{id}";
         return ins.Kind switch
         {
             OperandKind.IntConst => ins.IntVal!.Value.ToString(),
             OperandKind.FloatConst => CbmFloat.FormatExact(ins.FloatVal!.Value, ins.FloatBytes!),
             OperandKind.StrConst => "\"" + Petscii.DataItem(ins.StrBytes!) + "\"",
-            OperandKind.ScalarValue or OperandKind.ScalarAddr or OperandKind.ScalarStore => Var(ins.VarId!.Value),
-            OperandKind.ArrayRef or OperandKind.ArrayStore => arr.TryName(ins.ArrId!.Value, out ushort nm, out _) ? DecodeName(nm) : $"A{ins.ArrId}",
+            OperandKind.ScalarValue or OperandKind.ScalarAddr or OperandKind.ScalarStore => img.VarName(ins.VarId!.Value),
+            OperandKind.ArrayRef or OperandKind.ArrayStore => arr.Name(ins.ArrId!.Value),
             OperandKind.Dim => $"{DecodeName(ins.RawName!.Value)} {ins.NDims} dims, id {ins.ArrId}",
-            OperandKind.Call => Var((ins.FuncId!.Value - 2) / 7),
-            OperandKind.DefFn => $"{Var((ins.FuncId!.Value - 2) / 7)} skip {ins.SkipLen}",
+            OperandKind.Call => img.VarName((ins.FuncId!.Value - 2) / 7),
+            OperandKind.DefFn => $"{img.VarName((ins.FuncId!.Value - 2) / 7)} skip {ins.SkipLen}",
             OperandKind.Jump or OperandKind.IfNot => $"${ins.TargetAddr:X4}",
             OperandKind.OnJump => string.Join(",", ins.TargetAddrs!.Select(a => $"${a:X4}")),
             OperandKind.Count => $"{ins.Count} args",

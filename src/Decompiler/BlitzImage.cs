@@ -40,6 +40,8 @@ internal sealed class BlitzImage
     public int Off(int addr) => addr - _load + 2;
     /// <summary>Byte at a virtual address; 0 outside the file.</summary>
     public byte ByteAt(int addr) { int off = Off(addr); return off < 0 || off >= File.Length ? (byte)0 : File[off]; }
+    /// <summary>The name of variable id as BASIC writes it; an id outside the table gets a made-up name such as V12.</summary>
+    public string VarName(int id) => id >= 0 && id < VarNames.Length ? BlitzDecompiler.DecodeName(VarNames[id]) : $"V{id}";
 }
 
 /// <summary>Array names and dimension counts by array id, from the DIM instructions: those of the
@@ -58,4 +60,6 @@ internal sealed class ArrayMap
         name = a.Name; nDims = a.NDims;
         return found;
     }
+    /// <summary>The name of array id as BASIC writes it; an unknown id gets a made-up name such as A9.</summary>
+    public string Name(int id) => TryName(id, out ushort name, out _) ? BlitzDecompiler.DecodeName(name) : $"A{id}";
 }

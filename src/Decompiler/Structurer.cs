@@ -282,9 +282,9 @@ internal sealed class Structurer
     /// <summary>
     /// Ids outside the name table get a made-up name such as V12 instead of failing.
     /// </summary>
-    private string VarName(int id) => id >= 0 && id < _img.VarNames.Length ? BlitzDecompiler.DecodeName(_img.VarNames[id]) : $"V{id}";
+    private string VarName(int id) => _img.VarName(id);
     private string VarNameOf(Expr e) => (e as VarExpr)?.Name ?? throw new BlitzDecompileException("expected a variable lvalue but found an expression (unexpected p-code shape)");
-    private string ArrName(int id) => _arr.TryName(id, out ushort nm, out _) ? BlitzDecompiler.DecodeName(nm) : $"A{id}";
+    private string ArrName(int id) => _arr.Name(id);
 
     /// <summary>Function name letters, without a leading "FN".</summary>
     private string FnLetters(int id) { int n = (id - 2) / 7; string nm = n >= 0 && n < _img.VarNames.Length ? BlitzDecompiler.DecodeName(_img.VarNames[n]) : ""; return nm.StartsWith("FN") ? nm[2..] : nm; }
